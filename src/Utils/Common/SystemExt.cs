@@ -126,9 +126,9 @@ namespace CalneVio.Utils.Common
                     {
                         object sourceValue = property.GetValue(target);
                         // Reference-type fields other than string and List<string> go through
-                        // Clone, so a null value there throws on GetType.
+                        // Clone; a null value there is copied as null.
                         bool isClass = property.FieldType.IsClass && property.FieldType != typeof(string) && property.FieldType != typeof(List<string>);
-                        property.SetValue(source, isClass ? sourceValue.Clone() : sourceValue);
+                        property.SetValue(source, isClass ? sourceValue?.Clone() : sourceValue);
                     }
             return source;
         }
