@@ -15,8 +15,8 @@ namespace CalneVio.Utils.Oss
         const int OSS_RETRY_COUNT = 2; //oss整体上传retry次数
 
         /// <summary>
-        /// Progress is TransferredBytes / TotalBytes in 0..1; a zero-length file divides by zero
-        /// and reports NaN.
+        /// Progress is TransferredBytes / TotalBytes in 0..1; a zero-length file counts as
+        /// complete.
         /// </summary>
         public static async Task<bool> UploadFileAsync(OssClient client, string bucket, string filePath, string key, Action<float> onProgress = null)
         {
@@ -38,7 +38,7 @@ namespace CalneVio.Utils.Oss
                         var request = new PutObjectRequest(bucket, key, fs, metadata);
                         request.StreamTransferProgress += (sender, args) =>
                         {
-                            onProgress?.Invoke(args.TransferredBytes / (float)args.TotalBytes);
+                            onProgress?.Invoke(args.TotalBytes == 0 ? 1 : args.TransferredBytes / (float)args.TotalBytes);
                         };
                         var result = client.PutObject(request);
                         return result.HttpStatusCode == System.Net.HttpStatusCode.OK;
@@ -162,7 +162,7 @@ namespace CalneVio.Utils.Oss
                 var request = new GetObjectRequest(bucket, objectSummary.Key);
                 request.StreamTransferProgress += (sender, args) =>
                 {
-                    onProgress?.Invoke(args.TransferredBytes / (float)args.TotalBytes);
+                    onProgress?.Invoke(args.TotalBytes == 0 ? 1 : args.TransferredBytes / (float)args.TotalBytes);
                 };
 
                 using (var content = client.GetObject(request).Content)
