@@ -17,14 +17,14 @@ namespace CalneVio.Utils
 		static readonly string mPrefix = "Resources";
 
 		/// <summary>
-		/// path is a store key using "/"; it becomes a Windows path under rootPath, and missing
-		/// folders are created.
+		/// path is a store key using "/"; it becomes a path of this platform under rootPath, and
+		/// missing folders are created.
 		/// </summary>
 		public static async Task<bool> DownloadFileAsync(this PackageAccess packageAccess, string rootPath, string path)
 		{
 			try
 			{
-				string filePath = Path.Combine(rootPath, path.Replace("/", "\\"));
+				string filePath = Path.Combine(rootPath, path.Replace('/', Path.DirectorySeparatorChar));
 				string dir = Path.GetDirectoryName(filePath);
 				if (!Directory.Exists(dir))
 				{
@@ -33,9 +33,8 @@ namespace CalneVio.Utils
 				var t = packageAccess.GetFileAsync(path);
 				using (Stream stream = await packageAccess.GetFileAsync(path))
 				{
-                    // OpenOrCreate does not truncate, so a shorter new file leaves trailing bytes
-                    // of the old one.
-                    using (FileStream fs = new FileStream(filePath, FileMode.OpenOrCreate))
+                    // Create truncates, so a shorter new file leaves none of the old one's bytes.
+                    using (FileStream fs = new FileStream(filePath, FileMode.Create))
                     {
                         await stream.CopyToAsync(fs);
                     }
@@ -65,7 +64,7 @@ namespace CalneVio.Utils
 				// At most five downloads run at once.
 				await ParallelAsync.ForeachAsync(files, 5, async item =>
 				{
-					string path = Path.Combine(rootPath, item.Replace("/", "\\"));
+					string path = Path.Combine(rootPath, item.Replace('/', Path.DirectorySeparatorChar));
 					if (!IsWithinFolder(rootPath, path))
 					{
 						Debugger.LogError("DownloadFilesAsync: invalid key " + item);
@@ -78,7 +77,7 @@ namespace CalneVio.Utils
 					}
 					using (Stream stream = await packageAccess.GetFileAsync(item))
 					{
-						using (FileStream fs = new FileStream(path, FileMode.OpenOrCreate))
+						using (FileStream fs = new FileStream(path, FileMode.Create))
 						{
 							await stream.CopyToAsync(fs);
 						}
@@ -141,7 +140,7 @@ namespace CalneVio.Utils
                         Directory.CreateDirectory(dir);
                     using (Stream stream = await packageAccess.GetFileAsync(item))
                     {
-                        using (FileStream fs = new FileStream(path, FileMode.OpenOrCreate))
+                        using (FileStream fs = new FileStream(path, FileMode.Create))
                         {
                             await stream.CopyToAsync(fs);
                         }

@@ -26,7 +26,8 @@ namespace PackageAccessSDK
 
         public Task<Stream> GetFileAsync(string key)
         {
-            return Task.FromResult<Stream>(File.OpenRead(System.IO.Path.Combine(root, key)));
+            // The file's bytes as the store sends them: no handle on the store's file stays open.
+            return Task.FromResult<Stream>(new MemoryStream(File.ReadAllBytes(System.IO.Path.Combine(root, key))));
         }
 
         public async Task<IEnumerable<string>> ListFilesAsync(string prefix, bool recursive)
