@@ -23,14 +23,11 @@ namespace CalneVio.DecorationService.Service
             {
                 SetTimeOut(hc);
 
-                // WaitAndRetry is the synchronous policy, so Execute only sees the Task the lambda
-                // returns and never awaits it; exceptions thrown after the first await are not
-                // retried.
                 await Policy
                     .Handle<Exception>()
                     // 3次重试
-                    .WaitAndRetry(3, retryAttempt => TimeSpan.FromSeconds(3))
-                    .Execute(async () =>
+                    .WaitAndRetryAsync(3, retryAttempt => TimeSpan.FromSeconds(3))
+                    .ExecuteAsync(async () =>
                     {
                         Debugger.Log("请求" + getUrl);
                         using (HttpResponseMessage response = await hc.GetAsync(getUrl))
@@ -57,7 +54,6 @@ namespace CalneVio.DecorationService.Service
         public static async Task<string> ExecuteUploadAsync(string postUrl, string filePath, MultipartFormDataContent formDataContentWithoutFile)
         {
             string result = "";
-            bool isAddFileContent = false;
 
             using (HttpClient hc = new HttpClient())
             {
@@ -66,24 +62,18 @@ namespace CalneVio.DecorationService.Service
                 var start = DateTime.Now.Ticks;
                 try
                 {
-                    await Policy
-                        .Handle<Exception>()
-                        // 3次重试，重试间隔3s
-                        .WaitAndRetry(3, retryAttempt => TimeSpan.FromSeconds(3))
-                        .Execute(async () =>
-                        {
-                            Debugger.Log("开始请求" + postUrl);
-
-                            using (FileStream fs = new FileStream(filePath, FileMode.Open))
+                    // The "file" part is added once, over a stream that stays open for every
+                    // attempt; StreamContent rewinds it before each send.
+                    using (FileStream fs = new FileStream(filePath, FileMode.Open))
+                    {
+                        formDataContentWithoutFile.Add(new StreamContent(fs), "file", System.IO.Path.GetFileName(filePath));
+                        await Policy
+                            .Handle<Exception>()
+                            // 3次重试，重试间隔3s
+                            .WaitAndRetryAsync(3, retryAttempt => TimeSpan.FromSeconds(3))
+                            .ExecuteAsync(async () =>
                             {
-                                // The flag keeps a retry from adding a second "file" part to the
-                                // same form content; later attempts reuse the StreamContent built
-                                // over the first attempt's stream.
-                                if (!isAddFileContent)
-                                {
-                                    formDataContentWithoutFile.Add(new StreamContent(fs), "file", System.IO.Path.GetFileName(filePath));
-                                    isAddFileContent = true;
-                                }
+                                Debugger.Log("开始请求" + postUrl);
 
                                 HttpResponseMessage response = await hc.PostAsync(postUrl, formDataContentWithoutFile);
                                 if (response.StatusCode != HttpStatusCode.OK)
@@ -95,8 +85,8 @@ namespace CalneVio.DecorationService.Service
                                     throw new Exception(msg);
                                 }
                                 result = await response.Content.ReadAsStringAsync();
-                            }
-                        });
+                            });
+                    }
                 }
                 catch
                 {
@@ -127,8 +117,8 @@ namespace CalneVio.DecorationService.Service
                 await Policy
                     .Handle<Exception>()
                     // 3次重试，重试间隔3s
-                    .WaitAndRetry(3, retryAttempt => TimeSpan.FromSeconds(3))
-                    .Execute(async () =>
+                    .WaitAndRetryAsync(3, retryAttempt => TimeSpan.FromSeconds(3))
+                    .ExecuteAsync(async () =>
                     {
                         Debugger.Log("请求" + url);
 
