@@ -45,6 +45,7 @@ namespace CalneVio.Tests
             Assert.Equal(7, copied.Number);
             Assert.Equal("n", copied.Name);
             Assert.Equal(5, copied.Child.Number);
+            Assert.Equal(new[] { 1, 2 }, copied.Values);
             Assert.NotSame(original.Child, copied.Child);
 
             var withNull = new Sample { Values = new List<int> { 9 } }.CopyFieldsFrom(new Sample { Number = 1 });

@@ -80,6 +80,10 @@ namespace CalneVio.Tests
             Assert.Equal("b", File.ReadAllText(Path.Combine(flat, "b.txt")));
 
             Assert.False(await OssUtils.DownloadFilesAsync("key", "secret", store, "bucket", flat, "None/"));
+
+            string blocked = Directory.CreateTempSubdirectory().FullName;
+            Directory.CreateDirectory(Path.Combine(blocked, "Proj/a.txt"));
+            Assert.False(await OssUtils.DownloadFilesAsync("key", "secret", store, "bucket", blocked, "Proj/"));
         }
     }
 }

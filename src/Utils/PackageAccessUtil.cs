@@ -31,7 +31,7 @@ namespace CalneVio.Utils
 					Directory.CreateDirectory(dir);
 				}
 				var t = packageAccess.GetFileAsync(path);
-				using (Stream stream = await packageAccess.GetFileAsync(path))
+				using (Stream stream = await t)
 				{
                     // Create truncates, so a shorter new file leaves none of the old one's bytes.
                     using (FileStream fs = new FileStream(filePath, FileMode.Create))
@@ -198,7 +198,7 @@ namespace CalneVio.Utils
                             var key = file.Substring(folderPath.Length + 1);
                             if (key.StartsWith("Solvinor/"))
                             {
-                                key = key.Replace("Solvinor/", "");
+                                key = key.Substring("Solvinor/".Length);
                             }
                             var entry = archive.CreateEntry(key);
 

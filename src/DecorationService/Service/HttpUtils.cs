@@ -75,16 +75,18 @@ namespace CalneVio.DecorationService.Service
                             {
                                 Debugger.Log("开始请求" + postUrl);
 
-                                HttpResponseMessage response = await hc.PostAsync(postUrl, formDataContentWithoutFile);
-                                if (response.StatusCode != HttpStatusCode.OK)
+                                using (HttpResponseMessage response = await hc.PostAsync(postUrl, formDataContentWithoutFile))
                                 {
-                                    var msg = $"上传文件{filePath}失败: Return StatusCode {response.StatusCode}, Response:{await response.Content.ReadAsStringAsync()}";
-                                    Debugger.Log(msg);
-                                    // Throwing here is what lets the policy retry a status other
-                                    // than 200, unlike the GET helpers.
-                                    throw new Exception(msg);
+                                    if (response.StatusCode != HttpStatusCode.OK)
+                                    {
+                                        var msg = $"上传文件{filePath}失败: Return StatusCode {response.StatusCode}, Response:{await response.Content.ReadAsStringAsync()}";
+                                        Debugger.Log(msg);
+                                        // Throwing here is what lets the policy retry a status other
+                                        // than 200, unlike the GET helpers.
+                                        throw new Exception(msg);
+                                    }
+                                    result = await response.Content.ReadAsStringAsync();
                                 }
-                                result = await response.Content.ReadAsStringAsync();
                             });
                     }
                 }

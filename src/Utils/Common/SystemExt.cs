@@ -125,9 +125,9 @@ namespace CalneVio.Utils.Common
                     if (sourceFields.Any(p => p.GetType() == property.GetType()))
                     {
                         object sourceValue = property.GetValue(target);
-                        // Reference-type fields other than string and List<string> go through
-                        // Clone; a null value there is copied as null.
-                        bool isClass = property.FieldType.IsClass && property.FieldType != typeof(string) && property.FieldType != typeof(List<string>);
+                        // Reference-type fields other than strings and collections go through
+                        // Clone; collections are shared as they are, and a null value is copied as null.
+                        bool isClass = property.FieldType.IsClass && property.FieldType != typeof(string) && property.FieldType != typeof(List<string>) && !typeof(System.Collections.IEnumerable).IsAssignableFrom(property.FieldType);
                         property.SetValue(source, isClass ? sourceValue?.Clone() : sourceValue);
                     }
             return source;

@@ -13,7 +13,7 @@ namespace CalneVio.Utils.Common
         private static readonly IntPtr WA_INACTIVE = new IntPtr(0);
 
         private const int SW_MINIMIZE = 2;
-        private const int SW_SHOWNA = 8;
+        private const int SW_SHOWNOACTIVATE = 4;
 
         [DllImport("user32.dll")]
         public static extern bool ShowWindow(IntPtr hwnd, int nCmdShow);
@@ -126,8 +126,9 @@ namespace CalneVio.Utils.Common
         /// <param name="handle"></param>
         public static void RestoreWindow(IntPtr handle)
         {
-            // SW_SHOWNA shows the window without activating it, so focus stays where it was.
-            ShowWindow(handle, SW_SHOWNA);
+            // SW_SHOWNOACTIVATE restores the window's last size and position without activating it,
+            // so focus stays where it was.
+            ShowWindow(handle, SW_SHOWNOACTIVATE);
         }
     }
 }

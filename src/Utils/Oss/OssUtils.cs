@@ -159,42 +159,51 @@ namespace CalneVio.Utils.Oss
                     return false;
                 }
 
-                var request = new GetObjectRequest(bucket, objectSummary.Key);
-                request.StreamTransferProgress += (sender, args) =>
+                try
                 {
-                    onProgress?.Invoke(args.TotalBytes == 0 ? 1 : args.TransferredBytes / (float)args.TotalBytes);
-                };
+                    var request = new GetObjectRequest(bucket, objectSummary.Key);
+                    request.StreamTransferProgress += (sender, args) =>
+                    {
+                        onProgress?.Invoke(args.TotalBytes == 0 ? 1 : args.TransferredBytes / (float)args.TotalBytes);
+                    };
 
-                using (var content = client.GetObject(request).Content)
+                    using (var content = client.GetObject(request).Content)
+                    {
+                        var filePath = saveToRootPath ? Path.GetFileName(objectSummary.Key) : objectSummary.Key;
+                        var path = Path.Combine(rootPath, filePath);
+                        string dir = Path.GetDirectoryName(path);
+                        if (!Directory.Exists(dir))
+                        {
+                            Directory.CreateDirectory(dir);
+                        }
+
+                        // FileMode.Create truncates an existing file.
+                        using (var fs = File.Open(path, FileMode.Create))
+                        {
+                            int len = 0;
+                            byte[] buf = new byte[1024 * 1024];
+                            while ((len = content.Read(buf, 0, buf.Length)) != 0)
+                            {
+                                fs.Write(buf, 0, len);
+                            }
+                        }
+                        var fi = new FileInfo(path);
+                        var dt = objectSummary.LastModified;
+                        // The store's modified time is stamped on the file so later time comparisons
+                        // line up with the store.
+                        fi.LastWriteTime = dt;
+                        fi.CreationTime = dt;
+                        fi.LastAccessTime = dt;
+
+                        // Compares the reported content length with the size in the listing; a
+                        // mismatch counts as failure.
+                        return content.Length == objectSummary.Size;
+                    }
+                }
+                catch (Exception ex)
                 {
-                    var filePath = saveToRootPath ? Path.GetFileName(objectSummary.Key) : objectSummary.Key;
-                    var path = Path.Combine(rootPath, filePath);
-                    string dir = Path.GetDirectoryName(path);
-                    if (!Directory.Exists(dir))
-                    {
-                        Directory.CreateDirectory(dir);
-                    }
-
-                    // FileMode.Create truncates an existing file.
-                    var fs = File.Open(path, FileMode.Create);
-                    int len = 0;
-                    byte[] buf = new byte[1024 * 1024];
-                    while ((len = content.Read(buf, 0, buf.Length)) != 0)
-                    {
-                        fs.Write(buf, 0, len);
-                    }
-                    fs.Close();
-                    var fi = new FileInfo(path);
-                    var dt = objectSummary.LastModified;
-                    // The store's modified time is stamped on the file so later time comparisons
-                    // line up with the store.
-                    fi.LastWriteTime = dt;
-                    fi.CreationTime = dt;
-                    fi.LastAccessTime = dt;
-
-                    // Compares the reported content length with the size in the listing; a
-                    // mismatch counts as failure.
-                    return content.Length == objectSummary.Size;
+                    Debugger.LogError("Download key: " + objectSummary.Key + ", exception: " + ex);
+                    return false;
                 }
             }).ConfigureAwait(false);
         }
