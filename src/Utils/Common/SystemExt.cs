@@ -127,7 +127,7 @@ namespace CalneVio.Utils.Common
                         object sourceValue = property.GetValue(target);
                         // Reference-type fields other than strings and collections go through
                         // Clone; collections are shared as they are, and a null value is copied as null.
-                        bool isClass = property.FieldType.IsClass && property.FieldType != typeof(string) && property.FieldType != typeof(List<string>) && !typeof(System.Collections.IEnumerable).IsAssignableFrom(property.FieldType);
+                        bool isClass = property.FieldType.IsClass && !typeof(System.Collections.IEnumerable).IsAssignableFrom(property.FieldType);
                         property.SetValue(source, isClass ? sourceValue?.Clone() : sourceValue);
                     }
             return source;
