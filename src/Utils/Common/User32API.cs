@@ -18,7 +18,7 @@ namespace CalneVio.Utils.Common
         [DllImport("user32.dll")]
         public static extern bool ShowWindow(IntPtr hwnd, int nCmdShow);
 
-        [DllImport("User32.dll")]
+        [DllImport("user32.dll")]
         public static extern bool MoveWindow(IntPtr handle, int x, int y, int width, int height, bool redraw);
 
         [DllImport("user32.dll")]
@@ -30,7 +30,7 @@ namespace CalneVio.Utils.Common
         [DllImport("user32.dll")]
         public static extern bool SetParent(IntPtr hWnd, IntPtr hWndNewParent);
 
-        [DllImport("User32.dll", CharSet = CharSet.Auto)]
+        [DllImport("user32.dll", CharSet = CharSet.Auto)]
         public static extern int GetWindowText(IntPtr hWnd, StringBuilder text, int nMaxCount);
 
         [DllImport("user32.dll")]
