@@ -30,8 +30,7 @@ namespace CalneVio.Utils
 				{
 					Directory.CreateDirectory(dir);
 				}
-				var t = packageAccess.GetFileAsync(path);
-				using (Stream stream = await t)
+				using (Stream stream = await packageAccess.GetFileAsync(path))
 				{
                     // Create truncates, so a shorter new file leaves none of the old one's bytes.
                     using (FileStream fs = new FileStream(filePath, FileMode.Create))
@@ -119,15 +118,14 @@ namespace CalneVio.Utils
                     }
                 }
 
-                IEnumerable<string> newFiles = paths.AsEnumerable();
-                if (newFiles.Count() == 0)
+                if (paths.Count == 0)
                 {
                     Debugger.Log("无可下载文件");
                     // Nothing newer is still success; only an empty listing returns false.
                     return true;
                 }
 
-                await ParallelAsync.ForeachAsync(newFiles, 5, async item =>
+                await ParallelAsync.ForeachAsync(paths, 5, async item =>
                 {
                     string path = Path.Combine(rootPath, item.FormatPath());
                     if (!IsWithinFolder(rootPath, path))

@@ -37,7 +37,7 @@ namespace CalneVio.DecorationService.Service
                             // retry.
                             if (response.StatusCode != HttpStatusCode.OK)
                             {
-                                Debugger.Log("请求" + getUrl + "" + "失败: Return StatusCode " + response.StatusCode.ToString());
+                                Debugger.Log("请求" + getUrl + "失败: Return StatusCode " + response.StatusCode.ToString());
                                 return;
                             }
                             result = await response.Content.ReadAsStringAsync();
@@ -66,7 +66,7 @@ namespace CalneVio.DecorationService.Service
                     // attempt; StreamContent rewinds it before each send.
                     using (FileStream fs = new FileStream(filePath, FileMode.Open))
                     {
-                        formDataContentWithoutFile.Add(new StreamContent(fs), "file", System.IO.Path.GetFileName(filePath));
+                        formDataContentWithoutFile.Add(new StreamContent(fs), "file", Path.GetFileName(filePath));
                         await Policy
                             .Handle<Exception>()
                             // 3次重试，重试间隔3s
@@ -128,16 +128,16 @@ namespace CalneVio.DecorationService.Service
                         {
                             if (response.StatusCode != HttpStatusCode.OK)
                             {
-                                Debugger.Log("请求" +url + "" + "失败: Return StatusCode " + response.StatusCode.ToString());
+                                Debugger.Log("请求" + url + "失败: Return StatusCode " + response.StatusCode.ToString());
                                 result = false;
                                 return;
                             }
 
-                            using (System.IO.Stream streamToReadFrom = await response.Content.ReadAsStreamAsync())
+                            using (Stream streamToReadFrom = await response.Content.ReadAsStreamAsync())
                             {
                                 // FileMode.Create truncates an existing file, so a retry starts
                                 // the file over.
-                                using (System.IO.Stream streamToWriteTo = new System.IO.FileStream(localPath, System.IO.FileMode.Create))
+                                using (Stream streamToWriteTo = new FileStream(localPath, FileMode.Create))
                                 {
                                     byte[] buffer = new byte[1024];
                                     int len = streamToReadFrom.Read(buffer, 0, buffer.Length);

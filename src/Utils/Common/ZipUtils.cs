@@ -50,9 +50,7 @@ namespace CalneVio.Utils.Common
 
         public static string DecompressToString(this byte[] inputBytes)
         {
-            byte[] outputBytes = Decompress(inputBytes);
-            string text = Encoding.UTF8.GetString(outputBytes);
-            return text;
+            return Encoding.UTF8.GetString(Decompress(inputBytes));
         }
         public static byte[] Decompress(this byte[] inputBytes)
         {

@@ -93,16 +93,16 @@ namespace CalneVio.Utils.Oss
             var ossClient = new OssClient(endpoint, key, secret, conf);
 
             int interval = 500; //500ms回调一次
-            DateTime lastNotifyTime = DateTime.Now.AddMilliseconds(-(interval));
+            DateTime lastNotifyTime = DateTime.Now.AddMilliseconds(-interval);
             Dictionary<string, float> progressDict = new Dictionary<string, float>();
             Action<string, float> updateProgress = (filePath, progress) =>
             {
-                var totalProgress = (float)0;
+                float totalProgress = 0;
                 lock (progressDict) // key重复，视作的进度更新
                 {
                     progressDict[filePath] = progress;
                     // Average of each file's fraction: 4 files at 1, 0.5, 0, 0 give 0.375.
-                    totalProgress = (float)(progressDict.Sum(p => p.Value) / files.Count);
+                    totalProgress = progressDict.Sum(p => p.Value) / files.Count;
                     totalProgress = Math.Min(totalProgress, 1); //每次上传可能都有一个progress == 1的回调，这样会导致进度大于100%
                 }
                 // The final 1 is always reported; other updates are throttled to one per 500 ms.
@@ -114,7 +114,7 @@ namespace CalneVio.Utils.Oss
             };
             // The key keeps the folder's own name, e.g. C:/p/Proj/a.txt becomes "Proj/a.txt".
             // Every upload starts at once with no limit.
-            var result = await Task.WhenAll(files.Select(async f => await UploadFileAsync(ossClient, bucket, f, f.Substring(System.IO.Path.GetDirectoryName(folderPath).Length + 1), (progress) =>
+            var result = await Task.WhenAll(files.Select(async f => await UploadFileAsync(ossClient, bucket, f, f.Substring(Path.GetDirectoryName(folderPath).Length + 1), (progress) =>
             {
                 updateProgress(f, progress);
             }))).ConfigureAwait(false);
@@ -169,16 +169,14 @@ namespace CalneVio.Utils.Oss
 
                     using (var content = client.GetObject(request).Content)
                     {
-                        var filePath = saveToRootPath ? Path.GetFileName(objectSummary.Key) : objectSummary.Key;
-                        var path = Path.Combine(rootPath, filePath);
-                        string dir = Path.GetDirectoryName(path);
+                        string dir = Path.GetDirectoryName(targetPath);
                         if (!Directory.Exists(dir))
                         {
                             Directory.CreateDirectory(dir);
                         }
 
                         // FileMode.Create truncates an existing file.
-                        using (var fs = File.Open(path, FileMode.Create))
+                        using (var fs = File.Open(targetPath, FileMode.Create))
                         {
                             int len = 0;
                             byte[] buf = new byte[1024 * 1024];
@@ -187,7 +185,7 @@ namespace CalneVio.Utils.Oss
                                 fs.Write(buf, 0, len);
                             }
                         }
-                        var fi = new FileInfo(path);
+                        var fi = new FileInfo(targetPath);
                         var dt = objectSummary.LastModified;
                         // The store's modified time is stamped on the file so later time comparisons
                         // line up with the store.
@@ -238,7 +236,7 @@ namespace CalneVio.Utils.Oss
                 .ToList();
 
             int interval = 500; //500ms回调一次
-            DateTime lastNotifyTime = DateTime.Now.AddMilliseconds(-(interval));
+            DateTime lastNotifyTime = DateTime.Now.AddMilliseconds(-interval);
             Dictionary<OssObjectSummary, float> progressDict = new Dictionary<OssObjectSummary, float>();
             Action<OssObjectSummary, float> updateProgress = (objectSummary, progress) =>
             {
