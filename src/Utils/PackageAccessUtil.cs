@@ -94,7 +94,7 @@ namespace CalneVio.Utils
         /// Downloads only keys whose store time is later than the local file's UTC write time; an
         /// absent local file reads as 1601-01-01 UTC, so it is always fetched.
         /// </summary>
-        public static async Task<bool> DownloadNewerFilesAsync(this PackageAccess packageAccess, string rootPath, string                    prefix)
+        public static async Task<bool> DownloadNewerFilesAsync(this PackageAccess packageAccess, string rootPath, string prefix)
         {
             try
             {
@@ -108,13 +108,13 @@ namespace CalneVio.Utils
                     return false;
                 }
 
-                foreach (FileSummery summery in files)
+                foreach (FileSummery summary in files)
                 {
                     // Keys ending in "/" are folder markers and have no content to download.
-                    if (DateTime.Compare(summery.LastModifyTime, GetFileLastWriteTime(rootPath, summery.Path)) > 0 && !summery.Path.EndsWith("/"))
+                    if (DateTime.Compare(summary.LastModifyTime, GetFileLastWriteTime(rootPath, summary.Path)) > 0 && !summary.Path.EndsWith("/"))
                     {
-                        Debugger.Log(summery.Path);
-                        paths.Add(summery.Path);
+                        Debugger.Log(summary.Path);
+                        paths.Add(summary.Path);
                     }
                 }
 

@@ -120,15 +120,15 @@ namespace CalneVio.Utils.Common
             var targetFields = typeof(TTarget).GetFields();
             var sourceFields = typeof(TSource).GetFields();
 
-            foreach (var property in targetFields)
-                if (property.IsPublic)
-                    if (sourceFields.Any(p => p.GetType() == property.GetType()))
+            foreach (var field in targetFields)
+                if (field.IsPublic)
+                    if (sourceFields.Any(f => f.GetType() == field.GetType()))
                     {
-                        object sourceValue = property.GetValue(target);
+                        object targetValue = field.GetValue(target);
                         // Reference-type fields other than strings and collections go through
                         // Clone; collections are shared as they are, and a null value is copied as null.
-                        bool isClass = property.FieldType.IsClass && !typeof(System.Collections.IEnumerable).IsAssignableFrom(property.FieldType);
-                        property.SetValue(source, isClass ? sourceValue?.Clone() : sourceValue);
+                        bool isClass = field.FieldType.IsClass && !typeof(System.Collections.IEnumerable).IsAssignableFrom(field.FieldType);
+                        field.SetValue(source, isClass ? targetValue?.Clone() : targetValue);
                     }
             return source;
         }
